@@ -14,7 +14,6 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.InputSystem;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using UnityEngine.SceneManagement;
 using Galnefen;
 
 public class StoryTester : MonoBehaviour
@@ -419,9 +418,9 @@ public class StoryTester : MonoBehaviour
                 }
             }
             
-            // AvailableExpeditions applies the same exclusions as IgnoreExpedition, except for the
-            // mountain boss toggle.
-            if (AvailableExpeditions() == 0)
+            // Stop only when nothing is offered; IgnoreExpedition applies the toggles and the final
+            // boss rule below.
+            if (GlobalGameData.I.avatarData.availableExpeditions.Count == 0)
             {
                 return false;
             }
@@ -432,7 +431,7 @@ public class StoryTester : MonoBehaviour
             while (IgnoreExpedition(expedition))
             {
                 i = i - 1;
-                if (i == 0)
+                if (i < 0)
                 {
                     return false;
                 }
@@ -688,6 +687,7 @@ public class StoryTester : MonoBehaviour
             return;
         }
 
+        recentConvos.Clear();
         await GrindForLevel();
         ShowState();
     }

@@ -106,11 +106,13 @@ public class BenchHost
     // A frame runs Update, then releases the frame's waiters and runs what they queued
     public void RunFrames()
     {
+        // Each frame's screen is the next frame's starting point, so it is built once a frame
+        string after = Screen();
         string before;
         int ran;
         do
         {
-            before = Screen();
+            before = after;
             Call("Update");
             ran = UnityAsync.Await.ReleaseWaiters();
             while (context.queue.Count > 0)
@@ -126,7 +128,8 @@ public class BenchHost
                     UnityEngine.Debug.LogError(exception);
                 }
             }
-        } while (ran > 0 || Screen() != before);
+            after = Screen();
+        } while (ran > 0 || after != before);
     }
 
     public string Screen()

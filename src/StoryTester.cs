@@ -559,10 +559,12 @@ public class StoryTester : MonoBehaviour
                 {
                     biome = biome,
                 };
+                // RunAutoAdvance clears the recent convos, but each shown convo stays in the recap
+                int recapCount = fullRecap.Count;
                 await RunAutoAdvance(expedition);
                 
                 // If we saw a convo, we need to check all quests again
-                if (recentConvos.Count > 0)
+                if (fullRecap.Count > recapCount)
                 {
                     didShowConvo = true;
                 }
@@ -695,7 +697,7 @@ public class StoryTester : MonoBehaviour
     public async void StartQuest()
     {
         // Check for available quests
-        if (GlobalGameData.I.avatarData.availableExpeditions.Count == 0)
+        if (!GlobalGameData.I.avatarData.availableExpeditions.Any(e => e.quest != null))
         {
             return;
         }
@@ -708,14 +710,16 @@ public class StoryTester : MonoBehaviour
 
         // Pick what quest to do
         List<string> quests = new List<string>();
+        List<ExpeditionData> questExpeditions = new List<ExpeditionData>();
         foreach (var expedition in GlobalGameData.I.avatarData.availableExpeditions)
         {
             if (expedition.quest != null)
             {
                 quests.Add(expedition.quest.name);
+                questExpeditions.Add(expedition);
             }
         }
-        // With a single quest, no prompt is shown and the first expedition is used.
+        // With a single quest, no prompt is shown and its expedition is used.
         int index = 0;
         if (quests.Count > 1)
         {
@@ -725,13 +729,13 @@ public class StoryTester : MonoBehaviour
         
         // Start the Quest
         recentConvos.Clear();
-        await GrindRequirements(GlobalGameData.I.avatarData.availableExpeditions[index]);
+        await GrindRequirements(questExpeditions[index]);
         if (GlobalGameData.I.dialogueManager.activeEvents.Any(e => e.id == "PlanExpedition"))
         {
             return;
         }
         
-        await StartExpedition(GlobalGameData.I.avatarData.availableExpeditions[index]);
+        await StartExpedition(questExpeditions[index]);
     }
     
     public async Task StartExpedition(ExpeditionData expedition, ExpeditionData clueExpedition = null)

@@ -41,7 +41,7 @@ public class BenchTests
     public void StartShowsTheNewGame()
     {
         string screen = host.Screen();
-        Assert.Contains("Watching 14 conversations.", log.ToString());
+        Assert.Contains("Watching 16 conversations.", log.ToString());
         Assert.Contains("Meadow/Q1_Meadow\n", screen);
         Assert.Contains("<color=yellow>BrannCamp</color>", screen);
         Assert.Contains("<color=grey>Sable - V:False U:True Up:False</color>", screen);
@@ -155,6 +155,12 @@ public class BenchTests
         Assert.Contains("<color=white>Summit/Q5_FinalBoss</color>", screen);
         Assert.Contains("<color=red>UnusedRumor</color>", screen);
         Assert.DoesNotContain("<color=red>HearthWelcome</color>", screen);
+
+        // The summit's run in the sweep raises a meadow convo, so the sweep goes round again
+        BenchHost sweep = new BenchHost();
+        sweep.Send("stopAtMountainBossToggle");
+        sweep.Send("auditButton");
+        Assert.Contains("<color=grey>MeadowScout</color>", sweep.Screen());
     }
 
     [Fact]

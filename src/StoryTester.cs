@@ -536,10 +536,7 @@ public class StoryTester : MonoBehaviour
         Debug.Log("<color=yellow>Quests done. Running random expeditions.</color>");
 
         // Go ham on random content
-        var biomes = await Addressables.LoadAssetsAsync<BiomeData>("BiomeData", null).Task;
-        // The cast assumes Addressables returns a List; any other IList type would leave this
-        // null.
-        List<BiomeData> allBiomes = biomes as List<BiomeData>;
+        IList<BiomeData> allBiomes = await Addressables.LoadAssetsAsync<BiomeData>("BiomeData", null).Task;
         bool didShowConvo;
         // The whole biome sweep repeats while any biome run produced dialogue, because new
         // dialogue may unlock more. Planning breaks the loop, because another expedition cannot
@@ -844,7 +841,7 @@ public class StoryTester : MonoBehaviour
         GlobalGameData.I.dialogueManager.DisableAllAccessPoints();
         AsyncOperationHandle<IList<CompanionData>> op =
             Addressables.LoadAssetsAsync<CompanionData>("CompanionData", null);
-        List<CompanionData> companions = await op.Task as List<CompanionData>;
+        IList<CompanionData> companions = await op.Task;
         foreach (CompanionData companion in companions)
         {
             if (GlobalGameData.I.avatarData.GetCompanionVisibility(companion))

@@ -853,7 +853,7 @@ public class StoryTester : MonoBehaviour
                 GlobalGameData.I.avatarData.selectedCompanions.Add(companion);
             }
         }
-     }
+    }
 
     async Task OnScriptsTriggered(DialogueScriptMetadata[] scripts)
     {

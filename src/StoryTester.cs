@@ -225,7 +225,7 @@ public class StoryTester : MonoBehaviour
             bool isUsable = gd.avatarData.GetCompanionUsability(companion);
             bool isUpgraded = gd.avatarData.upgradedCompanions.Contains(companion);
             string text = string.Format("{0} - V:{1} U:{2} Up:{3}", 
-                companion.id.ToString(), 
+                companion.id, 
                 isVisible, 
                 isUsable, 
                 isUpgraded

@@ -126,29 +126,25 @@ public class StoryTester : MonoBehaviour
         characterPool.DespawnAll();
         convoPool.DespawnAll();
 
-        List<string> events = GetEvents();
-        foreach (string eventText in events)
+        foreach (string eventText in GetEvents())
         {
             var text = scriptPool.Spawn<TMP_Text>();
             text.text = eventText;
         }
 
-        List<string> stories = GetStories();
-        foreach (string storyText in stories)
+        foreach (string storyText in GetStories())
         {
             var text = storyPool.Spawn<TMP_Text>();
             text.text = storyText;
         }
 
-        List<string> characters = GetCharacters();
-        foreach (string charactersText in characters)
+        foreach (string charactersText in GetCharacters())
         {
             var text = characterPool.Spawn<TMP_Text>();
             text.text = charactersText;
         }
 
-        List<string> quests = GetQuests();
-        foreach (string questText in quests)
+        foreach (string questText in GetQuests())
         {
             var text = questPool.Spawn<TMP_Text>();
             text.text = questText;
@@ -505,10 +501,9 @@ public class StoryTester : MonoBehaviour
         // The flag is consumed and cleared after the expedition resolves, so each GrindForLevel
         // call yields exactly one renown level.
         pendingLevel = true;
-        BiomeData start = GlobalGameData.I.avatarData.currentBiomes[0];
         var grindExpedition = new ExpeditionData
         {
-            biome = start,
+            biome = GlobalGameData.I.avatarData.currentBiomes[0],
         };
         await RunAutoAdvance(grindExpedition);
     }

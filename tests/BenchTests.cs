@@ -10,7 +10,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// One test a job of the bench, each clicking through the same host as the start command.
+// A test for each thing the bench does, each clicking through the same host as the start command.
 public class BenchTests
 {
     private readonly StringWriter log = new StringWriter();

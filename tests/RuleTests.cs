@@ -6,13 +6,13 @@ using BeastBreaker.Dialogue;
 using UnityEngine.AddressableAssets;
 using Xunit;
 
-// The rules the jobs rest on, on the shipped content.
+// The rules the bench's buttons rest on, on the shipped content.
 public class RuleTests
 {
-    private static T Asset<T>(string name)
+    private static T Asset<T>(string name) where T : UnityEngine.Object
     {
         return Addressables.LoadAssetsAsync<T>(typeof(T).Name, null).Task.Result
-            .First(asset => ((UnityEngine.Object)(object)asset).name == name);
+            .First(asset => asset.name == name);
     }
 
     public RuleTests()
